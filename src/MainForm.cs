@@ -56,6 +56,11 @@ namespace TalroLio.ThreeClientLauncher
 
         internal bool IsLauncherSkinVisible { get; private set; }
 
+        internal static bool IsHttpUri(Uri uri)
+        {
+            return uri != null && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+        }
+
         internal Rectangle GetLauncherContentOverlayBounds()
         {
             // The overlay covers the client area exactly, so client coordinates are its own.
@@ -157,7 +162,7 @@ namespace TalroLio.ThreeClientLauncher
 
         private async Task InitializeWebViewAsync()
         {
-            // Created only after the runtime probe: a painted control needs the runtime's window.
+            // Created only after the probe found the runtime, so a machine without it never paints one.
             webView = new WebView2 { Dock = DockStyle.Fill };
             contentPanel.Controls.Add(webView);
             await webView.EnsureCoreWebView2Async();
@@ -216,8 +221,7 @@ namespace TalroLio.ThreeClientLauncher
         private void OpenGameWindow(string url, string title, bool newWindow)
         {
             Uri gameUrl;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out gameUrl) ||
-                (gameUrl.Scheme != Uri.UriSchemeHttp && gameUrl.Scheme != Uri.UriSchemeHttps))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out gameUrl) || !IsHttpUri(gameUrl))
             {
                 return;
             }
