@@ -89,7 +89,13 @@ namespace TalroLio.ThreeClientLauncher
             // Covers exactly the owner's client area in screen coordinates.
             Rectangle screenBounds = ownerForm.RectangleToScreen(ownerForm.ClientRectangle);
             Bounds = screenBounds;
-            // Rendered before Show so the first visible frame already has content.
+            // Rendered before Show so the first visible frame already has content; the render
+            // needs the window handle, which Show would create only afterwards.
+            if (!IsHandleCreated)
+            {
+                CreateHandle();
+            }
+
             RenderLayer();
             if (!Visible)
             {

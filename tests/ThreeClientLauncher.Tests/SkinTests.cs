@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Xunit;
@@ -30,6 +31,19 @@ namespace TalroLio.ThreeClientLauncher.Tests
         {
             form.Dispose();
             overlay.Dispose();
+        }
+
+        [Fact]
+        public void OverlayHasItsWindowBeforeItShowsSoItsFirstFrameIsDrawn()
+        {
+            // The skin is drawn into the overlay's window; one that only Show creates misses the first frame.
+            var visibleWhenCreated = new List<bool>();
+            overlay.HandleCreated += (_, __) => visibleWhenCreated.Add(overlay.Visible);
+
+            form.Show();
+
+            Assert.Equal(new[] { false }, visibleWhenCreated);
+            Assert.True(overlay.Visible);
         }
 
         [Fact]
