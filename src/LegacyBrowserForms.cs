@@ -281,7 +281,7 @@ namespace TalroLio.ThreeClientLauncher
             return currentUrl;
         }
 
-        private static bool IsHttpUri(Uri uri)
+        internal static bool IsHttpUri(Uri uri)
         {
             return uri != null &&
                    (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);

@@ -56,11 +56,6 @@ namespace TalroLio.ThreeClientLauncher
 
         internal bool IsLauncherSkinVisible { get; private set; }
 
-        internal static bool IsHttpUri(Uri uri)
-        {
-            return uri != null && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
-        }
-
         internal Rectangle GetLauncherContentOverlayBounds()
         {
             // The overlay covers the client area exactly, so client coordinates are its own.
@@ -146,7 +141,8 @@ namespace TalroLio.ThreeClientLauncher
             }
             catch (Exception)
             {
-                // RunAsync has recorded what it caught; the legacy browser takes over.
+                // Whatever RunAsync lets through ends the WebView2 attempt; the legacy browser
+                // takes over.
                 ready = false;
             }
 
@@ -221,7 +217,7 @@ namespace TalroLio.ThreeClientLauncher
         private void OpenGameWindow(string url, string title, bool newWindow)
         {
             Uri gameUrl;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out gameUrl) || !IsHttpUri(gameUrl))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out gameUrl) || !LegacyPopupWebBrowser.IsHttpUri(gameUrl))
             {
                 return;
             }

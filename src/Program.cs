@@ -16,7 +16,7 @@ namespace TalroLio.ThreeClientLauncher
             Uri launcherUrl;
             if (args.Length == 0 ||
                 !Uri.TryCreate(args[0], UriKind.Absolute, out launcherUrl) ||
-                !MainForm.IsHttpUri(launcherUrl))
+                !LegacyPopupWebBrowser.IsHttpUri(launcherUrl))
             {
                 MessageBox.Show(
                     "请在第一个命令行参数中提供启动页的 HTTP 或 HTTPS 地址。",
