@@ -13,8 +13,8 @@ namespace TalroLio.ThreeClientLauncher
     /// 兼容旧版 window.external.OpenGameWindow 调用，把请求转交给宿主打开游戏窗口。
     /// 方法名保持兼容网页脚本，不能随意改名。
     /// </summary>
-    [System.Runtime.InteropServices.ComVisible(true)]
-    [System.Runtime.InteropServices.ClassInterface(ClassInterfaceType.AutoDispatch)]
+    [ComVisible(true)]
+    [ClassInterface(ClassInterfaceType.AutoDispatch)]
     public sealed class LegacyScriptBridge
     {
         private readonly Action<string, string, bool> openGameWindow;
