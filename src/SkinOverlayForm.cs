@@ -87,8 +87,7 @@ namespace TalroLio.ThreeClientLauncher
             }
 
             // Covers exactly the owner's client area in screen coordinates.
-            Rectangle screenBounds = ownerForm.RectangleToScreen(ownerForm.ClientRectangle);
-            Bounds = screenBounds;
+            Bounds = ownerForm.RectangleToScreen(ownerForm.ClientRectangle);
             // Rendered before Show so the first visible frame already has content; the render
             // needs the window handle, which Show would create only afterwards.
             if (!IsHandleCreated)
