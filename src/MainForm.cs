@@ -94,7 +94,6 @@ namespace TalroLio.ThreeClientLauncher
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            skinOverlay.SyncBounds();
             // A game window already has its legacy browser.
             if (legacyBrowser == null)
             {
